@@ -1,0 +1,8 @@
+namespace AdProvisioningTool.core;
+
+/// <summary>
+/// Empty class with no members.
+/// </summary>
+public class Class1
+{
+}
