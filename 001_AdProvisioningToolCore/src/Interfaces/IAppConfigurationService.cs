@@ -11,5 +11,5 @@ public interface IAppConfigurationService
     /// <summary>
     /// Picks the active profile out of the configuration that is passed in.
     /// </summary>
-    DomainProfile GetActiveProfile(AppConfiguration configuration);
+    DomainProfile? GetActiveProfile(AppConfiguration configuration);
 }

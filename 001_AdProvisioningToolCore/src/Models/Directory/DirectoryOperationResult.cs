@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using AdProvisioningTool.Core.Models.Provisioning;
+
 namespace AdProvisioningTool.Core.Models.Directory;
 
 /// <summary>
@@ -14,14 +17,23 @@ public sealed class DirectoryOperationResult
     public string? FailedAttributeName { get; set; }
     public string? FailedAttributeValue { get; set; }
     public string? FailedAttributeReason { get; set; }
+    /// <summary>
+    /// True when a failed create removed the partly created user again.
+    /// </summary>
+    public bool WasRolledBack { get; set; }
+    /// <summary>
+    /// Per-item outcomes the directory layer reports; empty unless it fills them.
+    /// </summary>
+    public List<ProvisioningItemOutcome> AttributeOutcomes { get; set; } = new();
+    public List<ProvisioningItemOutcome> GroupOutcomes { get; set; } = new();
 
-    public static DirectoryOperationResult Success(string message = "", string? distinguishedName = null, string? diagnosticMessage = null, string? createdUserSid = null)
+    public static DirectoryOperationResult Success(string message = "", string? distinguishedName = null, string? diagnosticMessage = null, string? userSid = null)
         => new()
         {
             IsSuccess = true,
             Message = message,
             DistinguishedName = distinguishedName,
-            CreatedUserSid = createdUserSid,
+            CreatedUserSid = userSid,
             DiagnosticMessage = diagnosticMessage ?? string.Empty
         };
 
@@ -33,9 +45,9 @@ public sealed class DirectoryOperationResult
         string message,
         string? distinguishedName = null,
         string? diagnosticMessage = null,
-        string? failedAttributeName = null,
-        string? failedAttributeValue = null,
-        string? failedAttributeReason = null)
+        string? attributeName = null,
+        string? attributeValue = null,
+        string? reason = null)
         => new()
         {
             IsSuccess = false,
@@ -43,8 +55,8 @@ public sealed class DirectoryOperationResult
             Message = message ?? string.Empty,
             DistinguishedName = distinguishedName,
             DiagnosticMessage = diagnosticMessage ?? string.Empty,
-            FailedAttributeName = failedAttributeName,
-            FailedAttributeValue = failedAttributeValue,
-            FailedAttributeReason = failedAttributeReason
+            FailedAttributeName = attributeName,
+            FailedAttributeValue = attributeValue,
+            FailedAttributeReason = reason
         };
 }

@@ -1,5 +1,6 @@
 using AdProvisioningTool.Core.Models;
 using AdProvisioningTool.Core.Models.Provisioning;
+using ADProvisioningTool.Models;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;

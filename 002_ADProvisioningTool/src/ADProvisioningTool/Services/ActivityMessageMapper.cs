@@ -4,6 +4,7 @@ using AdProvisioningTool.Core.Models;
 using AdProvisioningTool.Core.Models.Directory;
 using AdProvisioningTool.Core.Models.Provisioning;
 using ADProvisioningTool.Interfaces;
+using ADProvisioningTool.Models;
 
 namespace ADProvisioningTool.Services;
 
@@ -148,7 +149,7 @@ public static class ActivityMessageMapper
                 "The user was not created because the sign-in name or email address is already in use. Enter a different value and try again.");
         }
 
-        if (result.ErrorCode == ProvisioningErrorCode.DuplicateUser ||
+        if (result.ErrorCode == ProvisioningErrorCode.DuplicateUsername ||
             ContainsAny(combined, "DuplicateUsername", "DuplicateDn", "username already", "entry already exists"))
         {
             return new ActivityMessage(
@@ -170,7 +171,7 @@ public static class ActivityMessageMapper
                 "The selected organizational unit could not be found or is no longer available. Refresh the organizational unit list, select a valid location, and try again.");
         }
 
-        if (result.ErrorCode == ProvisioningErrorCode.DirectoryUnavailable ||
+        if (result.ErrorCode == ProvisioningErrorCode.DirectoryNotConnected ||
             ContainsAny(combined, "ServerUnavailable", "server unavailable", "server is not operational", "socket", "could not be reached", "DirectoryNotConnected"))
         {
             return new ActivityMessage(

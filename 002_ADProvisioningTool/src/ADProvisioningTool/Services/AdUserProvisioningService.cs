@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ADProvisioningTool.Interfaces;
+using ADProvisioningTool.Models;
 using AdProvisioningTool.Core.Interfaces;
 using AdProvisioningTool.Core.Models;
 using AdProvisioningTool.Core.Models.Directory;
@@ -44,25 +45,25 @@ namespace ADProvisioningTool.Services
             if (request.MustChangePasswordAtNextLogon && request.UserCannotChangePassword)
             {
                 var incompatibleMessage = "The selected account options are incompatible. A user cannot be required to change their password while also being prevented from changing it.";
-                _activityLogService.Add("Create User", logTarget, "Error", $"Failure. ErrorCode={ProvisioningErrorCode.InvalidRequest}; Message={incompatibleMessage}");
-                return CreateUserResult.Failure(ProvisioningErrorCode.InvalidRequest, incompatibleMessage);
+                _activityLogService.Add("Create User", logTarget, "Error", $"Failure. ErrorCode={ProvisioningErrorCode.ValidationFailed}; Message={incompatibleMessage}");
+                return CreateUserResult.Failure(ProvisioningErrorCode.ValidationFailed, incompatibleMessage);
             }
 
             if (!AppServiceFactory.IsDirectoryOnline)
             {
                 var failure = CreateUserResult.Failure(
-                    ProvisioningErrorCode.DirectoryUnavailable,
+                    ProvisioningErrorCode.DirectoryNotConnected,
                     "Directory is not connected. Configure a domain and connect from a domain-joined machine.");
                 _activityLogService.Add("Create User", logTarget, "Error", $"Failure. ErrorCode={failure.ErrorCode}; Message={failure.Message}");
                 return failure;
             }
 
-            // A plain LDAP connection is reported as InvalidRequest, not DirectoryUnavailable,
+            // A plain LDAP connection is reported as ValidationFailed, not DirectoryNotConnected,
             // because the directory is reachable but not writable over a secure channel.
             if (!AppServiceFactory.HasLdapsWriteAccess)
             {
                 var failure = CreateUserResult.Failure(
-                    ProvisioningErrorCode.InvalidRequest,
+                    ProvisioningErrorCode.ValidationFailed,
                     "Connected via LDAP (non-secure). User creation requires LDAPS.");
                 _activityLogService.Add("Create User", logTarget, "Error", $"Failure. ErrorCode={failure.ErrorCode}; Message={failure.Message}");
                 return failure;
@@ -205,10 +206,10 @@ namespace ADProvisioningTool.Services
                     "Create User",
                     logTarget,
                     "Error",
-                    $"Failure. ErrorCode={ProvisioningErrorCode.UnknownError}; Message={ex.Message}");
+                    $"Failure. ErrorCode={ProvisioningErrorCode.Unknown}; Message={ex.Message}");
 
                 return CreateUserResult.Failure(
-                    ProvisioningErrorCode.UnknownError,
+                    ProvisioningErrorCode.Unknown,
                     "We couldn't complete provisioning due to an unexpected error. Please try again.");
             }
         }
@@ -280,7 +281,7 @@ namespace ADProvisioningTool.Services
                 .ToList();
         }
 
-        private static HomeFolderProvisioningOptions ResolveEffectiveHomeFolderProvisioningOptions(HomeFolderProvisioningOptions? options)
+        internal static HomeFolderProvisioningOptions ResolveEffectiveHomeFolderProvisioningOptions(HomeFolderProvisioningOptions? options)
         {
             // Inheriting replaces the request's options entirely with the stored global defaults.
             // The inherit flag is kept true on the copy that is returned.
@@ -373,7 +374,7 @@ namespace ADProvisioningTool.Services
             };
         }
 
-        private static string ResolveHomeDirectoryForMessage(CreateUserRequest request)
+        internal static string ResolveHomeDirectoryForMessage(CreateUserRequest request)
         {
             // This value only fills in failure messages. It is empty when the bag or the key is
             // missing.

@@ -123,7 +123,7 @@ public static class CreateUserActivityDetailsBuilder
         // Duplicate usernames get their own message, whether the provisioning layer or the
         // directory reported them.
         if (!createResult.IsSuccess &&
-            (createResult.ErrorCode == ProvisioningErrorCode.UsernameAlreadyExists ||
+            (createResult.ErrorCode == ProvisioningErrorCode.DuplicateUsername ||
              string.Equals(directoryResult?.ErrorCode, "DuplicateUsername", StringComparison.OrdinalIgnoreCase)))
         {
             var samAccountName = request.SamAccountName?.Trim();

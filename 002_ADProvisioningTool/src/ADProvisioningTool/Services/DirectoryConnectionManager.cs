@@ -66,8 +66,8 @@ public sealed class DirectoryConnectionManager : IDirectoryConnectionManager
                     IsEnabled = true,
                     IsConnected = true,
                     SecurityMode = context.ConnectionOptions.UseLdaps
-                        ? DirectorySecurityMode.AuthenticatedLdaps
-                        : DirectorySecurityMode.AuthenticatedLdap,
+                        ? DirectorySecurityMode.LdapsFullAccess
+                        : DirectorySecurityMode.LdapReadOnly,
                     LastError = null,
                     LastAttemptUtc = DateTimeOffset.UtcNow
                 };
@@ -180,7 +180,7 @@ public sealed class DirectoryConnectionManager : IDirectoryConnectionManager
         {
             IsEnabled = true,
             IsConnected = false,
-            SecurityMode = DirectorySecurityMode.None,
+            SecurityMode = DirectorySecurityMode.Disconnected,
             LastError = errorMessage,
             LastAttemptUtc = DateTimeOffset.UtcNow
         };
@@ -212,7 +212,7 @@ public sealed class DirectoryConnectionManager : IDirectoryConnectionManager
         return $"{ex.GetType().FullName}: {ex.Message}{Environment.NewLine}{ex}";
     }
 
-    private static string ExtractFailureReason(Exception ex)
+    internal static string ExtractFailureReason(Exception ex)
     {
         if (ex is LdapException ldap)
         {

@@ -28,14 +28,14 @@ public static class HomeFolderAclEditorSupport
     ];
 
     /// <summary>
-    /// A new row starts as an enabled Modify rule for the created user on this folder only.
+    /// A new row starts as an enabled Full Control rule for the created user on this folder only.
     /// </summary>
     public static HomeFolderAclRuleItemViewModel CreateDefaultRuleItem()
     {
         return HomeFolderAclRuleItemViewModel.FromModel(new HomeFolderAclRule
         {
             PrincipalType = HomeFolderAclPrincipalType.CreatedUser,
-            Rights = HomeFolderAclRightsPreset.Modify,
+            Rights = HomeFolderAclRightsPreset.FullControl,
             AppliesTo = HomeFolderAclAppliesToPreset.ThisFolderOnly,
             Enabled = true
         });

@@ -6,7 +6,8 @@ using System.Runtime.InteropServices;
 using System.Text;
 using AdProvisioningTool.Core.Interfaces;
 using AdProvisioningTool.Core.Models.Directory;
-using AdProvisioningTool.Core.Security;
+using SearchScope = System.DirectoryServices.Protocols.SearchScope;
+using SecurityMasks = System.DirectoryServices.Protocols.SecurityMasks;
 
 namespace ADProvisioningTool.Services;
 
@@ -24,9 +25,9 @@ public sealed partial class LdapDirectoryUserService : IDirectoryUserService
     /// Deny ACEs are written for both Everyone and SELF. Both are removed and re-added together in
     /// TrySetUserCannotChangePassword.
     /// </summary>
-    private static readonly System.Security.Principal.SecurityIdentifier EveryoneSid =
+    private static System.Security.Principal.SecurityIdentifier EveryoneSid =>
         new(System.Security.Principal.WellKnownSidType.WorldSid, null);
-    private static readonly System.Security.Principal.SecurityIdentifier SelfSid =
+    private static System.Security.Principal.SecurityIdentifier SelfSid =>
         new(System.Security.Principal.WellKnownSidType.SelfSid, null);
     private static readonly IReadOnlyDictionary<string, string> CountryByName = BuildCountryNameLookup();
     private static readonly IReadOnlyDictionary<string, string> CountryDisplayByIso2 = BuildCountryDisplayLookup();
@@ -452,7 +453,7 @@ public sealed partial class LdapDirectoryUserService : IDirectoryUserService
         }
     }
 
-    private static string EscapeFilterValue(string value)
+    internal static string EscapeFilterValue(string value)
     {
         if (string.IsNullOrEmpty(value))
         {
@@ -1248,7 +1249,7 @@ public sealed partial class LdapDirectoryUserService : IDirectoryUserService
         };
     }
 
-    private static string ReadSearchAttribute(SearchResultEntry entry, string attributeName)
+    internal static string ReadSearchAttribute(SearchResultEntry entry, string attributeName)
     {
         if (!entry.Attributes.Contains(attributeName) || entry.Attributes[attributeName].Count == 0)
         {
@@ -1820,6 +1821,7 @@ public sealed partial class LdapDirectoryUserService : IDirectoryUserService
         {
             var deleteRequest = new DeleteRequest(userDn);
             _ = (DeleteResponse)connection.SendRequest(deleteRequest);
+            failure.WasRolledBack = true;
             return failure;
         }
         catch (Exception rollbackEx)

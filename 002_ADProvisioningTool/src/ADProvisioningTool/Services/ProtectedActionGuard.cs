@@ -24,9 +24,9 @@ internal static class ProtectedActionGuard
                 $"'{actionName}' is unavailable because the 30-day trial has expired.",
             LicenseRuntimeState.LicenseExpired =>
                 $"'{actionName}' is unavailable because the installed license has expired.",
-            LicenseRuntimeState.LicenseInvalid =>
+            LicenseRuntimeState.InvalidLicense =>
                 $"'{actionName}' is unavailable because the installed license is invalid.",
-            LicenseRuntimeState.LicenseMismatch =>
+            LicenseRuntimeState.ProductNotLicensed =>
                 $"'{actionName}' is unavailable because the installed license does not include this product.",
             _ =>
                 $"'{actionName}' is unavailable because the license state does not permit protected actions."

@@ -16,16 +16,16 @@ public static class ProvisioningErrorMapper
         return (directoryErrorCode?.Trim() ?? string.Empty).ToLowerInvariant() switch
         {
             "invalidcredentials" => ProvisioningErrorCode.Unknown,
-            "duplicateusername" => ProvisioningErrorCode.DuplicateUser,
-            "duplicatedn" => ProvisioningErrorCode.DuplicateUser,
-            "passwordpolicyviolation" => ProvisioningErrorCode.PasswordRejected,
+            "duplicateusername" => ProvisioningErrorCode.DuplicateUsername,
+            "duplicatedn" => ProvisioningErrorCode.DuplicateUsername,
+            "passwordpolicyviolation" => ProvisioningErrorCode.PasswordPolicyViolation,
             "passwordsetrejected" => ProvisioningErrorCode.Unknown,
-            "validationfailed" => ProvisioningErrorCode.InvalidInput,
-            "invalidrequest" => ProvisioningErrorCode.InvalidInput,
-            "invaliddn" => ProvisioningErrorCode.InvalidInput,
-            "invalidou" => ProvisioningErrorCode.InvalidInput,
-            "nosuchobject" => ProvisioningErrorCode.InvalidInput,
-            "attributeconstraintviolation" => ProvisioningErrorCode.InvalidInput,
+            "validationfailed" => ProvisioningErrorCode.ValidationFailed,
+            "invalidrequest" => ProvisioningErrorCode.ValidationFailed,
+            "invaliddn" => ProvisioningErrorCode.ValidationFailed,
+            "invalidou" => ProvisioningErrorCode.ValidationFailed,
+            "nosuchobject" => ProvisioningErrorCode.ValidationFailed,
+            "attributeconstraintviolation" => ProvisioningErrorCode.ValidationFailed,
             "accessdenied" => ProvisioningErrorCode.Unknown,
             "ldapsrequired" => ProvisioningErrorCode.Unknown,
             "serverunavailable" => ProvisioningErrorCode.Unknown,
@@ -37,16 +37,16 @@ public static class ProvisioningErrorMapper
     }
 
     /// <summary>
-    /// For InvalidInput and Unknown the directory's own message wins when it has text; the fixed
+    /// For ValidationFailed and Unknown the directory's own message wins when it has text; the fixed
     /// wording is only a fallback.
     /// </summary>
     public static string ToUserMessage(ProvisioningErrorCode errorCode, string? directoryMessage = null)
     {
         return errorCode switch
         {
-            ProvisioningErrorCode.DuplicateUser => "That username is already in use. Please choose another.",
-            ProvisioningErrorCode.PasswordRejected => "The password does not meet policy requirements.",
-            ProvisioningErrorCode.InvalidInput => string.IsNullOrWhiteSpace(directoryMessage)
+            ProvisioningErrorCode.DuplicateUsername => "That username is already in use. Please choose another.",
+            ProvisioningErrorCode.PasswordPolicyViolation => "The password does not meet policy requirements.",
+            ProvisioningErrorCode.ValidationFailed => string.IsNullOrWhiteSpace(directoryMessage)
                 ? "Some required user details are missing or invalid."
                 : directoryMessage,
             _ => string.IsNullOrWhiteSpace(directoryMessage)
@@ -87,13 +87,13 @@ public static class ProvisioningErrorMapper
                 "Setting passwords requires Secure LDAP (LDAPS). Enable LDAPS in Settings.");
         }
 
-        // Reported as InvalidInput even though MapErrorCode has no arm for this code and would
+        // Reported as ValidationFailed even though MapErrorCode has no arm for this code and would
         // return Unknown.
         if (!directoryResult.IsSuccess
             && string.Equals(directoryResult.ErrorCode?.Trim(), "PasswordRequired", StringComparison.OrdinalIgnoreCase))
         {
             return CreateUserResult.Failure(
-                ProvisioningErrorCode.InvalidInput,
+                ProvisioningErrorCode.ValidationFailed,
                 "A password is required to create this user.");
         }
 

@@ -1,6 +1,5 @@
 using AdProvisioningTool.Core.Models;
 using AdProvisioningTool.Core.Models.Provisioning;
-using AdProvisioningTool.Core.Services;
 using ADProvisioningTool.Models;
 
 #nullable disable

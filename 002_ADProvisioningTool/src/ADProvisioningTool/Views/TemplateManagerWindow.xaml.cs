@@ -4,7 +4,6 @@ using AdProvisioningTool.Core.Interfaces;
 using AdProvisioningTool.Core.Models;
 using ADProvisioningTool.Behaviors;
 using ADProvisioningTool.Helpers;
-using ADProvisioningTool.Localization;
 using ADProvisioningTool.Services;
 
 namespace ADProvisioningTool.Views;

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using AdProvisioningTool.Core.Models;
+using AdProvisioningTool.Core.Models.Provisioning;
 
 namespace AdProvisioningTool.Core.Interfaces;
 
@@ -12,4 +13,9 @@ public interface IActivityLogService
     ObservableCollection<ActivityItem> Items { get; }
 
     void Add(string action, string target, string status, string details);
+
+    /// <summary>
+    /// Also fills the entry's user-facing Summary and its create-user details.
+    /// </summary>
+    void Add(string action, string target, string status, string details, string summary, CreateUserActivityDetails? createUserDetails);
 }
