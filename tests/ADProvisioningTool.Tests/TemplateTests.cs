@@ -64,6 +64,23 @@ public sealed class TemplateTests : ProgramTest
     }
 
     [Fact]
+    public async Task CustomScopeHoldsNothingUntilTheSettingsNameItsFolder()
+    {
+        var service = new LocalTemplateService();
+        Assert.Empty(await service.GetTemplatesAsync(TemplateScope.Custom));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.SaveTemplatesAsync(TwoTemplates(), TemplateScope.Custom));
+
+        var customFolder = Path.Combine(DataRoot, "custom-store");
+        Directory.CreateDirectory(RuntimeDataPaths.Root);
+        File.WriteAllText(RuntimeDataPaths.File("settings.json"), JsonSerializer.Serialize(new { CustomTemplateFolder = customFolder }));
+        await service.SaveTemplatesAsync(TwoTemplates(), TemplateScope.Custom);
+
+        Assert.True(File.Exists(Path.Combine(customFolder, "templates.json")));
+        Assert.Equal(2, (await service.GetTemplatesAsync(TemplateScope.Custom)).Count);
+        Assert.Empty(await service.GetTemplatesAsync());
+    }
+
+    [Fact]
     public void FindTemplateByIdOrNamePrefersTheIdAndIgnoresCase()
     {
         var templates = TwoTemplates();

@@ -79,7 +79,7 @@ public sealed class HomeFolderProvisioningService : IHomeFolderProvisioningServi
         try
         {
             Directory.CreateDirectory(path);
-            ApplyAcl(path, options.AclConfiguration ?? HomeFolderAclConfigurationFactory.CreateDefaultAducEquivalent(), userSid);
+            ApplyAcl(path, options.AclConfiguration!, userSid);
         }
         catch (Exception ex)
         {
