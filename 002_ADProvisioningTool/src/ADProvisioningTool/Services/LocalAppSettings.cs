@@ -20,6 +20,8 @@ public static class LocalAppSettings
     };
     private static readonly object Sync = new();
 
+    private static string SettingsPath => RuntimeDataPaths.File("settings.json");
+
     public static ApplicationTheme GetTheme() => Load().Theme;
 
     public static IEnumerable<string> GetTemplateFolders()
@@ -101,7 +103,7 @@ public static class LocalAppSettings
 
     private static SettingsFile Load()
     {
-        var path = RuntimeDataPaths.File("settings.json");
+        var path = SettingsPath;
         try
         {
             return File.Exists(path)
@@ -121,7 +123,7 @@ public static class LocalAppSettings
         {
             var settings = Load();
             change(settings);
-            var path = RuntimeDataPaths.File("settings.json");
+            var path = SettingsPath;
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, JsonSerializer.Serialize(settings, JsonOptions));
         }
