@@ -20,7 +20,7 @@ public abstract class ProgramTest : IDisposable
 
     protected ProgramTest()
     {
-        DataRoot = Directory.CreateTempSubdirectory("aduserpro-test-").FullName;
+        DataRoot = Directory.CreateTempSubdirectory("adprovisioningtool-test-").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataRoot);
     }
 
