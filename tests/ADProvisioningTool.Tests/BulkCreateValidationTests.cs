@@ -20,6 +20,12 @@ public sealed class BulkCreateValidationTests
     }
 
     [Fact]
+    public void SelectedOptionalFieldsMatchTheirKeysIgnoringCase()
+    {
+        Assert.Equal(["email", "employee-id"], UserCreationOptionalFieldRegistry.GetSelectedFields([" EMPLOYEE-ID", "Email", "nope"]).Select(field => field.Key));
+    }
+
+    [Fact]
     public void SampleHeaderRowIsWrittenAsPlainColumns()
     {
         Assert.Equal(

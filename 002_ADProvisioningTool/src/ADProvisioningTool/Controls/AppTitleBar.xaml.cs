@@ -16,6 +16,8 @@ public partial class AppTitleBar : UserControl
         set => SetValue(TitleProperty, value);
     }
 
+    private Window? _hostWindow;
+
     public AppTitleBar()
     {
         InitializeComponent();
@@ -25,25 +27,25 @@ public partial class AppTitleBar : UserControl
 
     private void AppTitleBar_Loaded(object sender, RoutedEventArgs e)
     {
-        var window = Window.GetWindow(this);
-        if (window is not null)
+        _hostWindow = Window.GetWindow(this);
+        if (_hostWindow is not null)
         {
-            window.StateChanged += HostWindow_StateChanged;
+            _hostWindow.StateChanged += HostWindow_StateChanged;
         }
 
         UpdateMaximizeGlyph();
     }
 
     /// <summary>
-    /// The host window is looked up again here. If the control is already detached from it, the
-    /// StateChanged subscription can't be removed.
+    /// The window subscribed to at load is used here, since the control may already be detached
+    /// from it.
     /// </summary>
     private void AppTitleBar_Unloaded(object sender, RoutedEventArgs e)
     {
-        var window = Window.GetWindow(this);
-        if (window is not null)
+        if (_hostWindow is not null)
         {
-            window.StateChanged -= HostWindow_StateChanged;
+            _hostWindow.StateChanged -= HostWindow_StateChanged;
+            _hostWindow = null;
         }
     }
 

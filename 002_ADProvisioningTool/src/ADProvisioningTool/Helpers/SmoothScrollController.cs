@@ -129,8 +129,8 @@ internal sealed class SmoothScrollController : IDisposable
         var factor = Math.Pow(friction, dt);
         _scrollVelocity *= factor;
 
-        // Update logical scroll target
-        _scrollTarget += _scrollVelocity;
+        // Update logical scroll target; velocity is in pixels per 60 Hz frame, scaled by dt
+        _scrollTarget += _scrollVelocity * dt * 60;
 
         // Clamp bounds
         _scrollTarget = Math.Max(0, Math.Min(_scrollTarget, _scrollViewer.ScrollableHeight));

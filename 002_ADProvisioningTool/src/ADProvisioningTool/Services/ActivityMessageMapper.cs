@@ -308,7 +308,7 @@ public static class ActivityMessageMapper
             ? "No additional details were recorded for this activity."
             : NormalizeWhitespace(normalizedDetails);
         var summary2 = string.IsNullOrWhiteSpace(normalizedSummary)
-            ? BuildSummary(normalizedAction, normalizedStatus, details2)
+            ? BuildSummary(normalizedAction, normalizedStatus, NormalizeWhitespace(normalizedDetails))
             : NormalizeWhitespace(normalizedSummary);
 
         return new ActivityMessage(summary2, details2);

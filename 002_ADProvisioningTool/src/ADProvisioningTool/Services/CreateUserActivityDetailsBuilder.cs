@@ -283,8 +283,8 @@ public static class CreateUserActivityDetailsBuilder
 
     private static bool IsWarningOrFailure(ProvisioningItemOutcome outcome)
     {
-        return outcome.Status.Equals("Warning", StringComparison.OrdinalIgnoreCase) ||
-               outcome.Status.Equals("Failure", StringComparison.OrdinalIgnoreCase);
+        var status = NormalizeOutcomeStatus(outcome.Status);
+        return status == "Warning" || status == "Failure";
     }
 
     /// <summary>

@@ -149,7 +149,7 @@ public sealed class DirectoryConnectionManager : IDirectoryConnectionManager
                         "Timeout while checking directory connection. Please try again.");
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 pingTimer.Stop();
                 StartupTrace.Write($"PING fail ({pingTimer.ElapsedMilliseconds} ms) attempt={attempt}");

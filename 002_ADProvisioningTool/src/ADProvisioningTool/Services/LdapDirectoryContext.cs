@@ -46,7 +46,8 @@ public sealed class LdapDirectoryContext : IDirectoryContext
     }
 
     /// <summary>
-    /// Binds and reads the root DSE; any failure comes back as a result carrying the reason.
+    /// Binds and reads the root DSE; any failure but cancellation comes back as a result carrying
+    /// the reason.
     /// </summary>
     public Task<DirectoryOperationResult> PingAsync(CancellationToken ct)
     {
@@ -62,7 +63,7 @@ public sealed class LdapDirectoryContext : IDirectoryContext
                     ? DirectoryOperationResult.Success($"Connected to {ConnectionOptions.DomainFqdn}.")
                     : DirectoryOperationResult.Failure("DirectoryConnectionFailed", "The directory did not return its root entry.");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 return DirectoryOperationResult.Failure("DirectoryConnectionFailed", DirectoryConnectionManager.ExtractFailureReason(ex));
             }

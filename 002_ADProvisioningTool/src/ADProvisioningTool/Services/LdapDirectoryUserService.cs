@@ -916,10 +916,10 @@ public sealed partial class LdapDirectoryUserService : IDirectoryUserService
             StartupTrace.Write(failureDetail);
 
             // ConstraintViolation always counts as a policy failure. UnwillingToPerform counts
-            // only when the diagnostic text matches IsLikelyPasswordPolicyFailure; otherwise it
-            // falls through to the later mappings.
+            // only when the server's error text matches IsLikelyPasswordPolicyFailure; otherwise
+            // it falls through to the later mappings.
             if (resultCode == ResultCode.ConstraintViolation ||
-                (resultCode == ResultCode.UnwillingToPerform && IsLikelyPasswordPolicyFailure(failureDetail)))
+                (resultCode == ResultCode.UnwillingToPerform && IsLikelyPasswordPolicyFailure(ex.Response?.ErrorMessage)))
             {
                 return DirectoryOperationResult.Failure(
                     "PasswordPolicyViolation",
@@ -969,7 +969,7 @@ public sealed partial class LdapDirectoryUserService : IDirectoryUserService
             // These are numeric mirrors of the DirectoryOperationException branch: 19 for
             // constraint, 53 checked against the text, 50 for access, 32 for missing object, and
             // 81 or 91 for server unavailable.
-            if (ex.ErrorCode == 19 || (ex.ErrorCode == 53 && IsLikelyPasswordPolicyFailure(failureDetail)))
+            if (ex.ErrorCode == 19 || (ex.ErrorCode == 53 && IsLikelyPasswordPolicyFailure(ex.ServerErrorMessage)))
             {
                 return DirectoryOperationResult.Failure(
                     "PasswordPolicyViolation",
@@ -1098,9 +1098,8 @@ public sealed partial class LdapDirectoryUserService : IDirectoryUserService
             return false;
         }
 
-        // This is a substring match on the whole diagnostic string. That string already contains
-        // "Password set failed", so the "password" term matches whenever the message is built by
-        // BuildPasswordSetDiagnosticMessage.
+        // This is a substring match on the server's error text, not on the diagnostic string,
+        // which always contains "Password set failed".
         return rawDetail.Contains("0000052D", StringComparison.OrdinalIgnoreCase) ||
                rawDetail.Contains("constraint", StringComparison.OrdinalIgnoreCase) ||
                rawDetail.Contains("password", StringComparison.OrdinalIgnoreCase) ||
@@ -1453,16 +1452,17 @@ public sealed partial class LdapDirectoryUserService : IDirectoryUserService
 
     private DirectoryOperationResult TrySetUserCannotChangePassword(string userDn)
     {
-        // The bind path and existence check are computed before the try block so they can be
-        // reported in every catch. BuildDirectoryEntryPath throws when DomainFqdn is empty, and
-        // that throw escapes this method.
-        var bindPath = BuildDirectoryEntryPath(userDn);
+        // The bind path and existence check are declared before the try block so they can be
+        // reported in every catch. BuildDirectoryEntryPath throws when DomainFqdn is empty, which
+        // the catch below turns into a failure with a blank bind path.
+        var bindPath = string.Empty;
         // This flag records whether the user could be read at this step. It goes only into
         // diagnostics and does not change control flow.
         var userExists = UserExistsByDistinguishedName(userDn);
 
         try
         {
+            bindPath = BuildDirectoryEntryPath(userDn);
             using var connection = _directoryContext.CreateBoundConnection();
             var securityDescriptor = ReadUserSecurityDescriptor(connection, userDn);
 

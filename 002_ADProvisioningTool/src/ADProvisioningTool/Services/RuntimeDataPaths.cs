@@ -92,7 +92,14 @@ internal static class RuntimeDataPaths
             return;
         }
 
-        System.IO.File.Move(sourceFilePath, targetFilePath);
+        try
+        {
+            System.IO.File.Move(sourceFilePath, targetFilePath);
+        }
+        catch (IOException)
+        {
+            // A locked source stays where it is, and the files after it are still migrated.
+        }
     }
 
     private static void TryMigrateTemplateFile(string sourceFilePath, string targetFilePath)

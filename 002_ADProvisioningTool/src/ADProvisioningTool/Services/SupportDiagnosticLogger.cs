@@ -166,7 +166,7 @@ public sealed class SupportDiagnosticLogger : ISupportDiagnosticLogger
 
                 string filePath = Path.Combine(
                     LogDirectory,
-                    $"{FilePrefix}{now:yyyy-MM-dd}.log");
+                    $"{FilePrefix}{now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}.log");
                 // ReadWrite sharing lets a viewer or another process keep the file open while
                 // lines are appended.
                 using var stream = new FileStream(

@@ -134,12 +134,13 @@ public static class UserCreationOptionalFieldRegistry
         if (selectedKeys == null)
             return DefaultSelectedKeys;
 
-        // Matching is case-insensitive, so "EMAIL" is accepted, but the returned key keeps the
-        // caller's casing after trimming; null entries become empty strings and are dropped here.
+        // Matching is case-insensitive, so "EMAIL" is accepted and returned as the registry's key
+        // after trimming; null entries become empty strings and are dropped here.
         var supportedKeys = Fields.Select(static field => field.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
         return selectedKeys
             .Select(static key => key?.Trim() ?? string.Empty)
             .Where(supportedKeys.Contains)
+            .Select(key => supportedKeys.TryGetValue(key, out var registryKey) ? registryKey : key)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(key => Array.FindIndex(Fields, field => string.Equals(field.Key, key, StringComparison.OrdinalIgnoreCase)))
             .ToList();
