@@ -901,12 +901,12 @@ public sealed partial class LdapDirectoryUserService : IDirectoryUserService
             };
             modification.Add(encoded);
 
-            var request2 = new ModifyRequest(userDn, modification);
+            var modifyRequest = new ModifyRequest(userDn, modification);
             // The password is set over a second, newly bound connection rather than the one used
             // for the add.
             using var passwordConnection = _directoryContext.CreateBoundConnection();
 
-            _ = (ModifyResponse)passwordConnection.SendRequest(request2);
+            _ = (ModifyResponse)passwordConnection.SendRequest(modifyRequest);
             return DirectoryOperationResult.Success("Password set.", userDn);
         }
         catch (DirectoryOperationException ex)
@@ -1417,7 +1417,7 @@ public sealed partial class LdapDirectoryUserService : IDirectoryUserService
         {
             // When no entry is found, this falls back to 514 (normal account and disabled), the
             // same value the add request wrote.
-            return 0x0200 | 0x0002;
+            return UfNormalAccount | UfAccountDisable;
         }
 
         // The indexer can throw if the attribute is absent. TryEnableAccount catches that and
@@ -1425,7 +1425,7 @@ public sealed partial class LdapDirectoryUserService : IDirectoryUserService
         var raw = response.Entries[0].Attributes["userAccountControl"]?[0]?.ToString();
         return int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed)
             ? parsed
-            : 0x0200 | 0x0002;
+            : UfNormalAccount | UfAccountDisable;
     }
 
     private static int ComposeEnabledUserAccountControl(int currentValue, bool passwordNeverExpires)
