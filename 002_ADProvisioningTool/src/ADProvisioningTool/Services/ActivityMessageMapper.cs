@@ -301,17 +301,17 @@ public static class ActivityMessageMapper
             var normalizedStatusText = ActivityStatusMapper.Normalize(normalizedStatus, normalizedAction, normalizedSummary, normalizedDetails);
             return normalizedStatusText.Equals(ActivityStatusMapper.Error, StringComparison.Ordinal)
                 ? new ActivityMessage($"{ReadableAction(normalizedAction)} could not be completed.", "The operation could not be completed because of an unexpected error. Review the entered values and try again.")
-                : new ActivityMessage($"{ReadableAction(normalizedAction)}", "The operation completed. No additional user-facing details are available.");
+                : new ActivityMessage(ReadableAction(normalizedAction), "The operation completed. No additional user-facing details are available.");
         }
 
-        var details2 = string.IsNullOrWhiteSpace(normalizedDetails)
+        var resolvedDetails = string.IsNullOrWhiteSpace(normalizedDetails)
             ? "No additional details were recorded for this activity."
             : NormalizeWhitespace(normalizedDetails);
-        var summary2 = string.IsNullOrWhiteSpace(normalizedSummary)
+        var resolvedSummary = string.IsNullOrWhiteSpace(normalizedSummary)
             ? BuildSummary(normalizedAction, normalizedStatus, NormalizeWhitespace(normalizedDetails))
             : NormalizeWhitespace(normalizedSummary);
 
-        return new ActivityMessage(summary2, details2);
+        return new ActivityMessage(resolvedSummary, resolvedDetails);
     }
 
     public static ActivityItem ToUserFacing(ActivityItem item)
